@@ -48,7 +48,7 @@ namespace ImageUploadAndProcessingJob
             CloudBlockBlob targetBlob = targetContainer.GetBlockBlobReference(blob);
             // This only starts a server-side copy and does not wait, so the target blob may not be
             // complete when the method returns.
-            targetBlob.StartCopyFromBlob(sourceContainer.GetBlockBlobReference(blob));
+            targetBlob.StartCopy(sourceContainer.GetBlockBlobReference(blob));
         }
     }
 }
