@@ -78,7 +78,8 @@ namespace ImageUploadAndProcessingJob.Tests
         public void NameOutsideUploadFolderIsRefused()
         {
             // "../full/NAME" also gives blob names that resolve to real blobs, so only the check stops it.
-            var name = "../full/" + Guid.NewGuid().ToString("N");
+            var id = Guid.NewGuid().ToString("N");
+            var name = "../full/" + id;
             Directory.CreateDirectory(Path.Combine(upload, "../full"));
             Upload(name, new Size(10, 10));
             var good = Guid.NewGuid().ToString("N");
@@ -87,7 +88,7 @@ namespace ImageUploadAndProcessingJob.Tests
             WaitFor(() => Query("SELECT Id FROM Photos WHERE Id = @0", good));
             Assert.True(File.Exists(Path.Combine(upload, name + ".jpg")));
             Assert.Null(Query("SELECT Id FROM Photos WHERE Id = @0", name));
-            Assert.DoesNotContain(Account("AzureJobsRuntime").CreateCloudBlobClient().GetContainerReference("full").ListBlobs(useFlatBlobListing: true), b => b.Uri.ToString().Contains(name.Substring(8)));
+            Assert.DoesNotContain(Account("AzureJobsRuntime").CreateCloudBlobClient().GetContainerReference("full").ListBlobs(useFlatBlobListing: true), b => b.Uri.ToString().Contains(id));
         }
 
         /// <summary>
