@@ -72,7 +72,14 @@ namespace Microsoft.WindowsAzure.Jobs
                         Console.WriteLine(e.InnerException);
                     }
                     // Deleted even when the job failed, so a bad message doesn't come back forever.
-                    job.Queue.DeleteMessage(message);
+                    try
+                    {
+                        job.Queue.DeleteMessage(message);
+                    }
+                    catch (StorageException e) when (e.RequestInformation.HttpStatusCode == 404)
+                    {
+                        // Mono may report a delete that Azurite has done as failed; the retry then finds no message.
+                    }
                 }
                 if (idle)
                 {
