@@ -114,8 +114,10 @@ namespace ImageUploadAndProcessingJob
                     // Scales so the longer side becomes 200 pixels, keeping the aspect: 800x400
                     // gives ratio 0.25 and a 200x100 thumbnail. Smaller images are enlarged.
                     var ratio = Min(200d / image.Width, 200d / image.Height);
-                    var thumbnailImage = image.GetThumbnailImage((int)(image.Width * ratio), (int)(image.Height * ratio), () => false, IntPtr.Zero);
-                    thumbnailImage.Save(output, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    using (var thumbnailImage = image.GetThumbnailImage((int)(image.Width * ratio), (int)(image.Height * ratio), () => false, IntPtr.Zero))
+                    {
+                        thumbnailImage.Save(output, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    }
                 }
             }
 
